@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using QuareFen.Core.Contracts.Interfaces;
-using QuareFen.Localization;
+using Resources = QuareFen.Localization.Resources;
 
 namespace QuareFen.Feedback
 {
@@ -129,9 +129,11 @@ namespace QuareFen.Feedback
                     StatusText = Resources.SharedStrings.RecordFeedbackSending;
 
                     // Progress raises its callback on the context captured here, so text and
-                    // fraction are set on the owner's thread.
+                    // fraction are set on the owner's thread; a step posted before the attempt
+                    // settled but arriving after it is dropped.
                     var reporter = new Progress<FeedbackProgress>(step =>
                     {
+                        if (!ReferenceEquals(sending, cancellationSource)) return;
                         StatusText = step.Text;
                         Progress = step.Fraction;
                     });

@@ -104,7 +104,7 @@ namespace QuareFen.Feedback
         {
             // Escaped slashes are restored, so "logs/a b.mp4" is addressed as "logs/a%20b.mp4"
             // under the bucket.
-            return "https://storage.googleapis.com/" + Bucket + "/" + Uri.EscapeDataString(objectName).Replace("%2F", "/");
+            return (Environment.GetEnvironmentVariable("STORAGE_EMULATOR_HOST") ?? "https://storage.googleapis.com") + "/" + Bucket + "/" + Uri.EscapeDataString(objectName).Replace("%2F", "/");
         }
 
         /// <summary>

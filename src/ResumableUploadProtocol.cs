@@ -37,8 +37,8 @@ namespace QuareFen.Feedback
 				return ChunkAlignment;
 			}
 
-			// For example, 10,000,000 leaves a remainder of 562,816 and rounds down to 9,437,184,
-			// which is 36 × 256 KiB.
+			// For example, 10,000,000 leaves a remainder of 38,528 and rounds down to 9,961,472,
+			// which is 38 × 256 KiB.
 			int remainder = requested % ChunkAlignment;
 			return remainder == 0 ? requested : requested - remainder;
 		}
