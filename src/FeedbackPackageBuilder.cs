@@ -51,9 +51,10 @@ namespace QuareFen.Feedback
             // failing the package.
             if (!string.IsNullOrEmpty(documentPath) && File.Exists(documentPath))
             {
-                // The document keeps its own file name, so it must not be named recording.mp4 or
-                // feedback.txt or it would share an object name with those.
-                files.Add(new FeedbackFile(documentPath, Path.GetFileName(documentPath)));
+                // The document keeps its own file name, unless it is named recording.mp4 or
+                // feedback.txt: it would share an object name with those, so it takes a prefix.
+                string documentName = Path.GetFileName(documentPath);
+                files.Add(new FeedbackFile(documentPath, documentName == RecordingFileName || documentName == MetadataFileName ? "document-" + documentName : documentName));
             }
 
             return files;

@@ -109,8 +109,8 @@ namespace QuareFen.Feedback
             {
                 token.ThrowIfCancellationRequested();
 
-                // Captured per part so the progress callback, which may run later, uses the offset
-                // at the start of this part.
+                // Captured per part so the progress callback uses the offset at the start of this
+                // part.
                 long alreadyDelivered = delivered;
                 long? size = Size(part.FilePath);
 
@@ -124,8 +124,9 @@ namespace QuareFen.Feedback
                 }
 
                 // Example: 3 MB delivered of 10 MB with 2 MB of this part sent reports 0.5; capped
-                // at 1 in case a file grew after sizing.
-                Progress<long> partProgress = progress == null || total <= 0 ? null : new Progress<long>(sent => progress.Report(Math.Min(1d, (alreadyDelivered + sent) / (double)total)));
+                // at 1 in case a file grew after sizing. Passed on at once, so no part step can
+                // reach the caller's progress after the final one.
+                IProgress<long> partProgress = progress == null || total <= 0 ? null : new PartProgress(sent => progress.Report(Math.Min(1d, (alreadyDelivered + sent) / (double)total)));
 
                 FeedbackUploadResult attempt = await AttemptAsync(part, partProgress, token).ConfigureAwait(false);
                 bytes += attempt.BytesSent;
@@ -246,6 +247,25 @@ namespace QuareFen.Feedback
             public string ObjectName { get; set; }
             public string SessionUri { get; set; }
             public int Attempts { get; set; }
+        }
+
+        /// <summary>
+        /// Passes each step on in the uploader's own call, where <see cref="Progress{T}"/> would
+        /// post it to run later.
+        /// </summary>
+        private sealed class PartProgress : IProgress<long>
+        {
+            private readonly Action<long> report;
+
+            public PartProgress(Action<long> report)
+            {
+                this.report = report;
+            }
+
+            public void Report(long value)
+            {
+                report(value);
+            }
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net.Http;
 using System.Reflection;
 using System.Threading;
@@ -9,8 +10,8 @@ using QuareFen.Utils;
 namespace QuareFen.Feedback
 {
     /// <summary>
-    /// Opens resumable upload sessions in the feedback bucket, signing the request with a service
-    /// account key embedded in the assembly.
+    /// Opens resumable upload sessions in the feedback bucket, signing the request with the service
+    /// account key file that the setting GOOGLE_APPLICATION_CREDENTIALS names.
     /// </summary>
     /// <remarks>
     /// The content type of an object is declared with its session and derived from its name.
@@ -19,7 +20,7 @@ namespace QuareFen.Feedback
     {
         private const string Bucket = "feedback-uploads-example";
         private const string PlainText = "text/plain";
-        private const string KeyResource = "QuareFen.Feedback.FeedbackUploadKey.json";
+        private const string KeySetting = "GOOGLE_APPLICATION_CREDENTIALS";
         private const string Scope = "https://www.googleapis.com/auth/devstorage.read_write";
 
         private readonly HttpClient client;
@@ -108,16 +109,16 @@ namespace QuareFen.Feedback
         }
 
         /// <summary>
-        /// Builds the credential the sessions are signed with, from the provider's own key.
+        /// Builds the credential the sessions are signed with, from the key file the setting names,
+        /// so that no key ships inside the assembly.
         /// </summary>
         protected virtual GoogleCredential CreateCredential()
         {
-            var assembly = typeof(GoogleCloudUploadSessionProvider).Assembly;
-            // A missing resource throws here, and CreateSessionAsync turns that into a null
-            // session.
-            using var stream = assembly.GetManifestResourceStream(KeyResource)
+            // A missing setting or key file throws here, and CreateSessionAsync turns that into a
+            // null session.
+            using var stream = File.OpenRead(Environment.GetEnvironmentVariable(KeySetting)
                              ?? throw new InvalidOperationException(
-                                    "The feedback upload key is missing from " + assembly.GetName().Name + ".");
+                                    "The feedback upload key is not set in " + KeySetting + "."));
 
             // The key is scoped to read and write on storage objects only.
             return CredentialFactory.FromStream<ServiceAccountCredential>(stream).ToGoogleCredential().CreateScoped(Scope);

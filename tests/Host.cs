@@ -87,6 +87,7 @@ namespace QuareFen.Feedback.Tests
             string folder = Directory.CreateTempSubdirectory("received").FullName;
             StorageStandIn.Create(folder, "http://127.0.0.1:8099").StartAsync().GetAwaiter().GetResult();
             Environment.SetEnvironmentVariable("STORAGE_EMULATOR_HOST", "http://127.0.0.1:8099");
+            Environment.SetEnvironmentVariable("GOOGLE_APPLICATION_CREDENTIALS", Path.Combine(AppContext.BaseDirectory, "FeedbackUploadKey.json"));
             return folder;
         });
 

@@ -32,6 +32,7 @@ namespace QuareFen.Feedback.Tests
             }), CancellationToken.None);
 
             Assert.True(result.IsCompleted);
+            Assert.Empty(typeof(GoogleCloudUploadSessionProvider).Assembly.GetManifestResourceNames());
             await reachedEnd.Task.WaitAsync(TimeSpan.FromSeconds(10));
             var submitted = Assert.Single(host.Events);
             Assert.Equal("Feedback submitted", submitted.Name);
