@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 using System.Linq;
 using System.Net;
-using QuareFen.FaultHandling;
+using Polly.Contrib.WaitAndRetry;
 
 namespace QuareFen.Feedback
 {
