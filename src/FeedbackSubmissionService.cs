@@ -181,7 +181,7 @@ namespace QuareFen.Feedback
                 Email = userProvider.User?.Email,
                 ReplyToEmail = string.IsNullOrWhiteSpace(submission.ReplyToEmail) ? null : submission.ReplyToEmail.Trim(),
                 RecordingDuration = submission.Duration,
-                EntryPoint = submission.EntryPoint ?? "send-feedback-menu",
+                EntryPoint = submission.EntryPoint ?? FeedbackEntryPoints.SendFeedbackMenu,
                 DocumentFileName = documentCopy == null ? null : Path.GetFileName(documentCopy)
             };
         }

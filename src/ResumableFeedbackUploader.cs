@@ -21,7 +21,7 @@ namespace QuareFen.Feedback
         /// <param name="client">An http client whose lifetime the owner manages.</param>
         /// <exception cref="ArgumentNullException"><paramref name="client"/> is null.</exception>
         public ResumableFeedbackUploader(HttpClient client)
-            : this(client, 8 * 1024 * 1024)
+            : this(client, ResumableUploadProtocol.DefaultChunkSize)
         {
         }
 

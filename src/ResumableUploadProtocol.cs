@@ -98,7 +98,7 @@ namespace QuareFen.Feedback
 		{
 			int code = (int)statusCode;
 			return statusCode == HttpStatusCode.RequestTimeout
-				|| code == 429
+				|| statusCode == HttpStatusCode.TooManyRequests
 				|| (code >= 500 && code <= 599);
 		}
 
