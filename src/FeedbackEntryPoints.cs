@@ -1,5 +1,3 @@
-using QuareFen.Telemetry;
-
 namespace QuareFen.Feedback
 {
     /// <summary>

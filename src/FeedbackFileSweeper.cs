@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -59,7 +60,7 @@ public class FeedbackFileSweeper
     // Its age is its creation time.
     private void RemoveEmptyPackagingFolders(DateTimeOffset now)
     {
-        foreach (var directory in Directories(System.IO.Path.Combine(folder, FeedbackFolders.PackagingFolderName)))
+        foreach (var directory in Directories(Path.Combine(folder, FeedbackFolders.PackagingFolderName)))
         {
             try
             {
@@ -83,7 +84,7 @@ public class FeedbackFileSweeper
         }
     }
 
-    private static System.Collections.Generic.IEnumerable<string> Directories(string directory)
+    private static IEnumerable<string> Directories(string directory)
     {
         try
         {
@@ -101,15 +102,15 @@ public class FeedbackFileSweeper
         }
     }
 
-    private System.Collections.Generic.IEnumerable<string> Enumerate()
+    private IEnumerable<string> Enumerate()
     {
         // Only .mp4 files at the top level are swept there; under packaging every file at any
         // depth is a candidate.
         return Enumerate(folder, "*.mp4", SearchOption.TopDirectoryOnly)
-            .Concat(Enumerate(System.IO.Path.Combine(folder, FeedbackFolders.PackagingFolderName), "*", SearchOption.AllDirectories));
+            .Concat(Enumerate(Path.Combine(folder, FeedbackFolders.PackagingFolderName), "*", SearchOption.AllDirectories));
     }
 
-    private static System.Collections.Generic.IEnumerable<string> Enumerate(string directory, string pattern, SearchOption option)
+    private static IEnumerable<string> Enumerate(string directory, string pattern, SearchOption option)
     {
         try
         {
@@ -196,8 +197,6 @@ public class FeedbackFileSweeper
 
     private void LogUndeleted(string path, Exception exception)
     {
-        var message = "Feedback sweep could not delete " + path + ".";
-
-        logger.LogWarn(message, exception);
+        logger.LogWarn("Feedback sweep could not delete " + path + ".", exception);
     }
 }

@@ -14,17 +14,13 @@ public sealed class FeedbackFolders
 
     public FeedbackFolders(string root)
     {
-        string localValue;
-
         // Blank or whitespace is rejected too, not only null.
         if (string.IsNullOrWhiteSpace(root))
         {
             throw new ArgumentNullException(nameof(root));
         }
 
-        localValue = root;
-
-        Root = localValue;
+        Root = root;
     }
 
     public string Root { get; }

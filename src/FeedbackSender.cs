@@ -158,12 +158,12 @@ namespace QuareFen.Feedback
             try
             {
                 FileInfo file = new FileInfo(path);
-                return file.Exists ? file.Length : default(long?);
+                return file.Exists ? file.Length : null;
             }
             catch (IOException)
             {
                 // A file that cannot be read counts toward nothing rather than failing the whole send.
-                return default(long?);
+                return null;
             }
         }
 
@@ -172,8 +172,7 @@ namespace QuareFen.Feedback
             // Skips count as attempts too, so telemetry shows how often a part has been tried.
             part.Attempts++;
 
-            string description = "Feedback upload skipped for " + part.ObjectName + ": The file could not be read.";
-            logger.LogWarn(description);
+            logger.LogWarn("Feedback upload skipped for " + part.ObjectName + ": The file could not be read.");
             telemetry.UploadFailed(FeedbackUploadOutcome.Rejected, part.ObjectName, "The file could not be read.", part.Attempts);
 
             return FeedbackUploadResult.Failed(FeedbackUploadOutcome.Rejected, 0L, "The file could not be read.");
@@ -214,22 +213,19 @@ namespace QuareFen.Feedback
             switch (attempt.Outcome)
             {
                 case FeedbackUploadOutcome.Completed:
-                    string completion = "Feedback uploaded as " + part.ObjectName + ".";
-                    logger.LogInfo(completion);
+                    logger.LogInfo("Feedback uploaded as " + part.ObjectName + ".");
                     break;
 
                 case FeedbackUploadOutcome.SessionExpired:
                     // The next attempt opens a new session.
                     part.SessionUri = null;
 
-                    string expired = "Feedback upload session expired for " + part.ObjectName + ".";
-                    logger.LogWarn(expired);
+                    logger.LogWarn("Feedback upload session expired for " + part.ObjectName + ".");
                     telemetry.UploadFailed(attempt.Outcome, part.ObjectName, attempt.Error, part.Attempts);
                     break;
 
                 default:
-                    string description = "Feedback upload incomplete for " + part.ObjectName + ": " + attempt.Error;
-                    logger.LogWarn(description);
+                    logger.LogWarn("Feedback upload incomplete for " + part.ObjectName + ": " + attempt.Error);
                     telemetry.UploadFailed(attempt.Outcome, part.ObjectName, attempt.Error, part.Attempts);
                     break;
             }

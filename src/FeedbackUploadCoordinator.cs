@@ -34,11 +34,11 @@ namespace QuareFen.Feedback
         /// <exception cref="ArgumentNullException">An argument is null.</exception>
         public FeedbackUploadCoordinator(Func<IFeedbackSubmissionService> submissionFactory, ILogger logger)
         {
-            this.submissionFactory = submissionFactory ?? throw new System.ArgumentNullException(nameof(submissionFactory));
-            this.logger = logger ?? throw new System.ArgumentNullException(nameof(logger));
+            this.submissionFactory = submissionFactory ?? throw new ArgumentNullException(nameof(submissionFactory));
+            this.logger = logger ?? throw new ArgumentNullException(nameof(logger));
             // The creating thread is remembered, so that every public member and the settling of
             // an attempt can be checked against it.
-            ownerThreadId = System.Environment.CurrentManagedThreadId;
+            ownerThreadId = Environment.CurrentManagedThreadId;
         }
 
         /// <inheritdoc />
@@ -58,7 +58,7 @@ namespace QuareFen.Feedback
             {
                 // Changes smaller than 0.0001 are dropped, so ProgressChanged is not raised for
                 // steps too small to show.
-                if (System.Math.Abs(progress - value) < 0.0001) return;
+                if (Math.Abs(progress - value) < 0.0001) return;
                 progress = value;
                 ProgressChanged?.Invoke(this, value);
             }
@@ -89,7 +89,7 @@ namespace QuareFen.Feedback
             current = request;
             // The attempt runs without being awaited; its exceptions go to the logger through
             // Forget.
-            TaskExtensions.Forget(SendAsync(resend: false), logger);
+            SendAsync(resend: false).Forget(logger);
             return true;
         }
 
@@ -103,7 +103,7 @@ namespace QuareFen.Feedback
                 return;
             }
 
-            TaskExtensions.Forget(SendAsync(resend: true), logger);
+            SendAsync(resend: true).Forget(logger);
         }
 
         /// <inheritdoc />
@@ -191,7 +191,7 @@ namespace QuareFen.Feedback
 
             // The feedback is captured before it may be cleared, so the event still carries what
             // the attempt was for.
-            var delivered = current;
+            var request = current;
 
             // Feedback that failed is kept, so that it can be retried.
             if (finish != FeedbackUploadFinish.Failed)
@@ -199,7 +199,7 @@ namespace QuareFen.Feedback
                 current = null;
             }
 
-            Finished?.Invoke(this, new FeedbackUploadFinishedEventArgs(finish, error, delivered));
+            Finished?.Invoke(this, new FeedbackUploadFinishedEventArgs(finish, error, request));
         }
 
         private IFeedbackSubmissionService Submission()
@@ -211,9 +211,9 @@ namespace QuareFen.Feedback
 
         private void VerifyAccess()
         {
-            if (ownerThreadId != System.Environment.CurrentManagedThreadId)
+            if (ownerThreadId != Environment.CurrentManagedThreadId)
             {
-                throw new System.InvalidOperationException(
+                throw new InvalidOperationException(
                     "The calling thread cannot access this object because a different thread owns it.");
             }
         }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net.Http;
-using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Google.Apis.Auth.OAuth2;
@@ -52,8 +51,7 @@ namespace QuareFen.Feedback
             {
                 // The scoped credential's underlying credential supplies the bearer token for this
                 // one request.
-                var accessor = (ITokenAccess)credential.Value.UnderlyingCredential;
-                var accessToken = await accessor
+                var accessToken = await credential.Value.UnderlyingCredential
                     .GetAccessTokenForRequestAsync(cancellationToken: token)
                     .ConfigureAwait(continueOnCapturedContext: false);
 
